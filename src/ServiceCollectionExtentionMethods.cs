@@ -8,7 +8,7 @@ namespace Cyriren.Mdm;
 public static class ServiceCollectionExtentionMethods
 {
     public static IServiceCollection AddMdmClient(
-               this IServiceCollection services,
+               IServiceCollection services,
                string applicationName,
                Action<MdmClientOptionsBuilder>? buildOptions = null)
     {
@@ -43,7 +43,7 @@ public static class ServiceCollectionExtentionMethods
     }
 
     public static IServiceCollection AddMdmEntityTypeResolver<T>(
-        this IServiceCollection services)
+        IServiceCollection services)
         where T : class, IMdmEntityTypeResolver
     {
         // A resolver registered after AddMdmClient wins when one IMdmEntityTypeResolver is

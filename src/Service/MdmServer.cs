@@ -6,6 +6,26 @@ using System.Collections.Generic;
 namespace Cyriren.Mdm.Service;
 
 /// <summary>
+/// MDM-сервер: модели сущностей, модули и события.
+/// </summary>
+internal interface IMdmServer
+{
+    IMdmServerModules Modules { get; }
+
+    Task<GetModelResponse> Get(GetModelRequest request, CancellationToken cancellationToken);
+
+    Task<LoadAllModelsResponse> All(LoadAllModelsRequest request, CancellationToken cancellationToken);
+
+    Task<SearchModelsResponse> Search(SearchModelsRequest request, CancellationToken cancellationToken);
+
+    Task<SaveModelResponse> Save(SaveModelRequest request, CancellationToken cancellationToken);
+
+    Task<DeleteModelResponse> Delete(DeleteModelRequest request, CancellationToken cancellationToken);
+
+    IDisposable SubscribeOnEvents(IMdmEventsHandler subscriber);
+}
+
+/// <summary>
 /// Запрос на получение модели MDM-сущности по ее типу и идентификатору.
 /// </summary>
 internal class GetModelRequest

@@ -1,0 +1,10 @@
+namespace Cyriren.Mdm.Events;
+
+/// <summary>
+/// Событие бандла модулей.
+/// </summary>
+internal enum ModuleEventType
+{
+	DraftSaved,
+	Published
+}

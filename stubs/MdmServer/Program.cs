@@ -1,0 +1,2 @@
+// Stands in for the MDM server: see MdmServerApp.
+MdmServer.MdmServerApp.Build(args).Run();
