@@ -37,8 +37,12 @@ internal class MdmModulesManager : IMdmModulesManager
             ModuleBundleId = moduleBundleId,
         };
 
-        // A null response throws; an unsuccessful result is not reported to the caller.
-        _ = (await _server.Modules.PublishModule(request, cancellationToken)).IsSuccess;
+        var response = await _server.Modules.PublishModule(request, cancellationToken);
+        // A null response throws, and so does an unsuccessful result.
+        if (response.IsSuccess)
+            return;
+
+        throw new Exception($"Не удалось опубликовать модуль '{moduleBundleId}'");
     }
     
     public async Task SaveModuleDraft(string moduleBundleId, string moduleJson, CancellationToken cancellationToken)
@@ -50,7 +54,7 @@ internal class MdmModulesManager : IMdmModulesManager
         };
 
         var response = await _server.Modules.SaveModuleDraft(request, cancellationToken);
-        // Unlike publishing, a failed draft save throws.
+        // As with publishing, a failed draft save throws.
         if (response.IsSuccess)
             return;
 

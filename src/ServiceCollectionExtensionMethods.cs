@@ -75,8 +75,7 @@ public static class ServiceCollectionExtensionMethods
         // Registered before any PostConfigure, so values from the Mdm section are read first and
         // overridden later.
         services.AddOptions<MdmClientOptions>().BindConfiguration("Mdm");
-        // Without buildOptions, the applicationName argument is not applied, and ApplicationName
-        // comes only from configuration.
+        // The applicationName argument overrides the Mdm section, with or without buildOptions.
         if (buildOptions != null)
         {
             // Конфигурация выполняется после чтения секции Mdm,
@@ -91,6 +90,10 @@ public static class ServiceCollectionExtensionMethods
                 buildOptions(optionsBuilder);
                 optionsBuilder.Build(options);
             });
+        }
+        else
+        {
+            services.PostConfigure<MdmClientOptions>(options => options.ApplicationName = applicationName);
         }
 
         services.AddSingleton<IMdmClient, MdmClient>();

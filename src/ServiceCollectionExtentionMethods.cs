@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 using Cyriren.Mdm.Service;
 using Cyriren.Mdm.Service.Http;
+using Cyriren.Mdm.Service.Modules;
 
 namespace Cyriren.Mdm;
 
@@ -16,8 +17,7 @@ public static class ServiceCollectionExtentionMethods
             .AddOptions<MdmClientOptions>()
             .BindConfiguration("Mdm");
 
-        // ApplicationName is only set when a builder callback is given; otherwise it comes from
-        // the "Mdm" configuration section or stays unset.
+        // ApplicationName is set with or without a builder callback, over the "Mdm" section.
         if (buildOptions != null)
         {
             // PostConfigure runs after the configuration binding, so values set by the builder
@@ -33,8 +33,13 @@ public static class ServiceCollectionExtentionMethods
                 builder.Build(options);
             });
         }
+        else
+        {
+            services.PostConfigure<MdmClientOptions>(options => options.ApplicationName = applicationName);
+        }
 
         services.AddSingleton<IMdmClient, MdmClient>();
+        services.AddSingleton<IMdmServerModules, HttpMdmServerModules>();
         services.AddSingleton<IMdmServer, HttpMdmServer>();
 
         services.AddTransient<IMdmEntityTypeResolver, MdmEntityTypeResolverFromOptions>();

@@ -12,7 +12,9 @@ public class ConfigurationTests(MdmServerFixture server)
 
         await client.CreateOrUpdate(person, default);
 
-        Assert.Equal(person, (await client.GetById(PersonResolver.TypeName, person.Id, default))!.Version.Model);
+        var read = (await client.GetById(PersonResolver.TypeName, person.Id, default))!.Version;
+        Assert.Equal(person, read.Model);
+        Assert.Equal("test", read.SourceApplication);
     }
 
     [Fact]
@@ -32,6 +34,10 @@ public class ConfigurationTests(MdmServerFixture server)
         using var fromSection = Mdm.Join(services => services.AddMdmClient("test", options => options
             .AddEntityType<Person>(PersonResolver.TypeName, x => x.Id)), section);
         await AssertSavesAndReads(fromSection);
+        using var withoutBuilder = Mdm.Join(services => services.AddMdmClient("test").AddMdmEntityTypeResolver<PersonResolver>(), section);
+        await AssertSavesAndReads(withoutBuilder);
+        using var older = Mdm.Join(services => ServiceCollectionExtentionMethods.AddMdmClient(services, "test").AddMdmEntityTypeResolver<PersonResolver>(), section);
+        await AssertSavesAndReads(older);
 
         var elsewhere = new Dictionary<string, string?> { ["Mdm:Host"] = server.Host, ["Mdm:MdmRoute"] = "elsewhere" };
         using var fromBuilder = Mdm.Join(services => services.AddMdmClient("test", options => options

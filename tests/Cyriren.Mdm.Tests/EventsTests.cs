@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -28,6 +30,22 @@ public class EventsTests(MdmServerFixture server)
         }
     }
 
+    /// <summary>
+    /// The connection starts in the background: saves new records until one's event arrives, or
+    /// null when none does.
+    /// </summary>
+    private async Task<Person?> FirstCreated(IMdmRegistry<Person> registry)
+    {
+        for (var attempt = 0; attempt < 40; attempt++)
+        {
+            var probe = new Person(Guid.NewGuid(), "Ann");
+            await registry.CreateOrUpdate(probe, default);
+            if (await Next(probe.Id, TimeSpan.FromMilliseconds(250)) == "created Ann")
+                return probe;
+        }
+        return null;
+    }
+
     [Fact]
     public async Task Created_updated_and_deleted_reach_a_subscriber_until_it_unsubscribes()
     {
@@ -38,15 +56,7 @@ public class EventsTests(MdmServerFixture server)
             (entity, _) => _events.Writer.WriteAsync(("updated " + entity.ActualVersion.Model.Name, entity.Id)).AsTask(),
             (id, _) => _events.Writer.WriteAsync(("deleted", id)).AsTask()));
 
-        // The connection starts in the background: save new records until one's event arrives.
-        Person? person = null;
-        for (var attempt = 0; attempt < 40 && person == null; attempt++)
-        {
-            var probe = new Person(Guid.NewGuid(), "Ann");
-            await registry.CreateOrUpdate(probe, default);
-            if (await Next(probe.Id, TimeSpan.FromMilliseconds(250)) == "created Ann")
-                person = probe;
-        }
+        var person = await FirstCreated(registry);
         Assert.NotNull(person);
 
         await registry.CreateOrUpdate(person with { Name = "Anna" }, default);
@@ -58,5 +68,30 @@ public class EventsTests(MdmServerFixture server)
         var late = new Person(Guid.NewGuid(), "Bob");
         await registry.CreateOrUpdate(late, default);
         Assert.Null(await Next(late.Id, TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public async Task A_later_subscriber_starts_the_connection_when_the_first_could_not()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var host = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        using var provider = Mdm.Join(services => services.AddMdmClient("test", options => options
+            .UseWebServer(host, MdmServerFixture.Route)
+            .AddEntityType<Uri>("uri", _ => Guid.Empty)
+            .AddEntityType<Person>("person-" + Guid.NewGuid(), x => x.Id)));
+        var client = provider.GetRequiredService<IMdmClient>();
+
+        // Nothing listens yet, so the first subscription's connection fails to start.
+        using var first = client.GetRegistry<Uri>().SubscribeOnEvents(new MdmEventsHandler<Uri>());
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        await using var app = MdmServer.MdmServerApp.Build(["--urls", host]);
+        await app.StartAsync();
+
+        var registry = client.GetRegistry<Person>();
+        using var second = registry.SubscribeOnEvents(new MdmEventsHandler<Person>(
+            (entity, _) => _events.Writer.WriteAsync(("created " + entity.ActualVersion.Model.Name, entity.Id)).AsTask()));
+        Assert.NotNull(await FirstCreated(registry));
     }
 }

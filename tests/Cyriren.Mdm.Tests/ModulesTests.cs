@@ -6,7 +6,7 @@ namespace Cyriren.Mdm.Tests;
 public class ModulesTests(MdmServerFixture server)
 {
     [Fact]
-    public async Task A_published_draft_is_loaded_and_a_refused_draft_throws()
+    public async Task A_published_draft_is_loaded_and_a_refused_draft_or_publish_throws()
     {
         using var provider = server.Join("person");
         var modules = provider.GetRequiredService<IMdmModulesManager>();
@@ -19,5 +19,6 @@ public class ModulesTests(MdmServerFixture server)
         Assert.Equal("Prices", module.Name);
         Assert.False(module.Runtime.Invalid);
         await Assert.ThrowsAsync<Exception>(() => modules.SaveModuleDraft(bundle, "not json", default));
+        await Assert.ThrowsAsync<Exception>(() => modules.PublishModule("bundle-" + Guid.NewGuid(), default));
     }
 }

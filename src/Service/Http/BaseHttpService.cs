@@ -73,7 +73,7 @@ internal abstract class BaseHttpService
 			message.Content = new StringContent(stringRequest, Encoding.UTF8, "application/json");
 		}
 
-		var response = await client.SendAsync(message, cancellation);
+		using var response = await client.SendAsync(message, cancellation);
 
 		// Any status but 200, including other 2xx codes, is a failure, and the body is logged
 		// before throwing.

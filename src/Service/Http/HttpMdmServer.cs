@@ -65,7 +65,7 @@ internal class HttpMdmServer : BaseHttpService, IMdmServer
 
 	/// <summary>
 	/// Fans one live connection out to every subscriber. The connection starts with the first
-	/// subscription and stops when the last is removed.
+	/// subscription, or a later one while it is not running, and stops when the last is removed.
 	/// </summary>
 	private class MdmEventsHandler : IMdmEventsHandler, IDisposable
 	{
@@ -136,8 +136,9 @@ internal class HttpMdmServer : BaseHttpService, IMdmServer
 			{
 				_subscriptions.Add(token);
 
-				// Only the first subscription starts the connection, and later ones share it.
-				if (_subscriptions.Count > 1)
+				// The first subscription starts the connection, and later ones share it; a later one
+				// starts it again when it is not running, as after a failed start.
+				if (_subscriptions.Count > 1 && _signalrHandler.Running)
 				{
 					return;
 				}

@@ -41,6 +41,11 @@ internal class SignalrMdmEventsHandler
 		_connection.On<ModuleEventMessage>("ModuleEvent", handler.HandleModuleEvent);
 	}
 
+	/// <summary>
+	/// False before a start, after a stop or a failed start, and once reconnecting gives up.
+	/// </summary>
+	public bool Running => _connection.State != HubConnectionState.Disconnected;
+
 	public async Task Start()
 	{
 		try
