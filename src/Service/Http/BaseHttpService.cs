@@ -43,7 +43,7 @@ internal abstract class BaseHttpService
 		return _createHttpClient();
 	}
 
-	protected async Task<RESPONSE> PostAsync<RESPONSE>(string address, object request, IDictionary<string, string>? headers = null, CancellationToken cancellation = default)
+	protected async Task<TResponse> PostAsync<TResponse>(string address, object request, IDictionary<string, string>? headers = null, CancellationToken cancellation = default)
 	{
 		var client = CreateHttpClient();
 
@@ -87,7 +87,7 @@ internal abstract class BaseHttpService
 
 		var responseContent = await response.Content.ReadAsStringAsync();
 
-		var result = JsonSerializer.Deserialize<RESPONSE>(responseContent, _jsonOptions);
+		var result = JsonSerializer.Deserialize<TResponse>(responseContent, _jsonOptions);
 
 		// A JSON literal null deserializes to null and is rejected here.
 		if (result == null)
